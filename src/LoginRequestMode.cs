@@ -1,0 +1,8 @@
+/// <summary>
+/// None comes first, so default(LoginRequestMode) is None.
+/// </summary>
+public enum LoginRequestMode {
+	None,
+	Credential,
+	Guest,
+}

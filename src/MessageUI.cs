@@ -1,0 +1,41 @@
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class MessageUI : ManagedUI
+{
+    public GameObject msgWindow;
+    public Button btnMsg;
+    public Text txtMsg;
+
+    public override UILayer Layer => UILayer.Popup;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        msgWindow.SetActive(false);
+        // Clicks are awaited per call in PresentAsync, so no listeners are kept.
+        btnMsg.onClick.RemoveAllListeners();
+    }
+
+    public async UniTask PresentAsync(string message, bool showButton = true)
+    {
+        txtMsg.text = message;
+        msgWindow.SetActive(true);
+        btnMsg.gameObject.SetActive(showButton);
+        // Without a button the window closes right after opening, so a caller must keep it hidden
+        // and shown by other means.
+        if (showButton)
+        {
+            await btnMsg.OnClickAsync();
+            SoundManager.Instance.PlaySound(SoundEnumName.普通按鈕音效).Forget();
+        }
+        msgWindow.SetActive(false);
+    }
+
+    protected override UniTask AfterHideAsync()
+    {
+        msgWindow.SetActive(false);
+        return UniTask.CompletedTask;
+    }
+}
