@@ -224,7 +224,7 @@ public sealed class GameFSMManager : GenericSingleton<GameFSMManager>
         {
             case SceneTransitionKind.EnterGameplay:
             case SceneTransitionKind.ReloadGameplay:
-                await this.LoadGameplayAsync();
+                await this.LoadGameplayAsync(request.Kind == SceneTransitionKind.ReloadGameplay);
                 break;
             case SceneTransitionKind.ReturnToTitle:
                 await this.LoadTitleAsync(true);
@@ -249,10 +249,11 @@ public sealed class GameFSMManager : GenericSingleton<GameFSMManager>
         await nextState.EnterAsync();
     }
 
-    private async UniTask LoadGameplayAsync()
+    private async UniTask LoadGameplayAsync(bool reload = false)
     {
         var activeScene = SceneManager.GetActiveScene();
-        if (activeScene.name != "lvlGame")
+        // A reload loads the scene afresh even when it is already active.
+        if (reload || activeScene.name != "lvlGame")
         {
             await AssetLoader.Instance.LoadSceneAsync("lvlGame");
             // Waits one frame after loading so objects in the new scene have run their startup
