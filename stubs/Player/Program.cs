@@ -161,6 +161,11 @@ static class Program
             shape.gameObject.SendMessage("OnMouseDrag");
             Engine.RunFrame();
         }
+        if (!drag.IsDragging())
+        {
+            // The game ignores drags while the start animation plays, the board clears or it is over.
+            Console.WriteLine($"the shape in tray panel {panel} did not follow the drag");
+        }
         shape.gameObject.SendMessage("OnMouseUp");
         Engine.RunFrame();
     }

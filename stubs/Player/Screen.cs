@@ -1,6 +1,6 @@
-// The start (the engine's part): what a player would see, printed as text — the visible UI of
-// every root in hierarchy order, the music, and in lvlGame the board and the tray. Also finds the
-// visible buttons and input fields that commands name.
+// The start (the engine's part): stand-in for the player's screen. Prints what a player would see —
+// the visible UI of every root in hierarchy order, the music, and in lvlGame the board and the
+// tray — and finds the visible buttons and input fields that commands name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,10 +8,13 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using Scrmizu;
 using VALVIREX;
 
 static class PlayerScreen
 {
+    static Dictionary<Transform, int> pagedContents = new Dictionary<Transform, int>();
+
     public static void Print()
     {
         var state = GenericSingleton<GameFSMManager>.HasInstance ? GameFSMManager.Instance.CurrentStateName : string.Empty;
@@ -20,6 +23,9 @@ static class PlayerScreen
             ? sound.musicSource.clip.name
             : "none";
         Console.WriteLine($"scene {SceneManager.GetActiveScene().name} | state {state} | music {music}");
+        pagedContents = UnityEngine.Object.FindObjectsOfType<PagedScrollRect>()
+            .Where(p => p.Content != null)
+            .ToDictionary(p => (Transform)p.Content, p => p.Page);
 
         foreach (var root in Engine.RootObjects.ToList())
         {
@@ -70,14 +76,35 @@ static class PlayerScreen
         var ui = go.GetComponent<ManagedUI>();
         var childIndent = ui != null ? indent + "  " : indent;
         var childLines = new List<string>();
-        for (var i = 0; i < t.childCount; i++)
+        var leafTexts = new List<string>();
+        var onlyLeafTexts = true;
+        // A paged scroll view shows only its current page.
+        var shown = pagedContents.TryGetValue(t, out var page) ? Enumerable.Range(page, page < t.childCount ? 1 : 0) : Enumerable.Range(0, t.childCount);
+        foreach (var i in shown)
         {
-            childLines.AddRange(Walk(t.GetChild(i), childIndent));
+            var child = t.GetChild(i);
+            var sub = Walk(child, childIndent);
+            var leaf = TextOf(child.gameObject);
+            if (sub.Count == 1 && !string.IsNullOrEmpty(leaf) && child.GetComponent<Button>() == null && child.GetComponent<InputField>() == null)
+            {
+                leafTexts.Add(leaf);
+            }
+            else if (sub.Count > 0)
+            {
+                onlyLeafTexts = false;
+            }
+            childLines.AddRange(sub);
         }
 
         if (ui != null && childLines.Count > 0)
         {
             lines.Insert(0, $"{indent}[{ui.GetType().Name}]");
+        }
+        if (ui == null && lines.Count == 0 && onlyLeafTexts && leafTexts.Count > 1)
+        {
+            // A row of plain texts (a ranking row, a list item) reads as one line.
+            lines.Add($"{indent}{go.name}: {string.Join(" | ", leafTexts).Replace("\n", "\n" + indent + "  ")}");
+            return lines;
         }
         lines.AddRange(childLines);
         return lines;

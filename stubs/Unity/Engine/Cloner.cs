@@ -19,7 +19,7 @@ namespace UnityEngine
             if (srcGo == null) return original.ShallowCopy();
 
             // Copies are made with messages held, then placed and woken.
-            var map = new Dictionary<object, object>();
+            var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var outer = SceneData.Building;
             var holding = new SceneData { held = true };
             SceneData.Building = holding;
@@ -75,7 +75,7 @@ namespace UnityEngine
             for (var t = type; t != null && t != typeof(Component); t = t.BaseType)
                 foreach (var f in t == typeof(MonoBehaviour) ? new FieldInfo[0] : t.GetFields(Fields))
                 {
-                    if (f.IsInitOnly && t.Assembly != engine || f.IsNotSerialized) continue;
+                    if (f.IsInitOnly && t.Assembly != engine || f.IsDefined(typeof(NonSerializedAttribute))) continue;
                     if (!(t.Assembly == engine || f.IsPublic || f.IsDefined(typeof(SerializeField)))) continue;
                     if (eventBase != null && eventBase.IsAssignableFrom(f.FieldType))
                     {
@@ -116,9 +116,9 @@ namespace UnityEngine
                 result = nl;
                 return true;
             }
-            if (type.IsValueType && (type.Assembly == engine || !type.IsSerializable)) return true;
-            if (!type.IsSerializable && type.Assembly != engine) return false;
-            if (!type.IsValueType && type.Assembly == engine && !type.IsSerializable) return false;
+            var serializable = type.IsDefined(typeof(SerializableAttribute), false);
+            if (type.IsValueType && (type.Assembly == engine || type.Assembly == typeof(object).Assembly || !serializable)) return true;
+            if (!serializable) return false;
             var n = type.IsValueType || type.GetConstructor(Type.EmptyTypes) != null
                 ? Activator.CreateInstance(type) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
             CopyFields(v, n, type, map);

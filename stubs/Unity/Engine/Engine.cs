@@ -88,7 +88,7 @@ namespace UnityEngine
                 var batch = pendingStart.ToList();
                 pendingStart.Clear();
                 foreach (var mb in batch)
-                    if (mb != null && !mb.started && mb.isActiveAndEnabled && Messages.Live(mb.gameObject))
+                    if (mb != null && !mb.started && mb.isActiveAndEnabled && Messages.Live(mb.gameObject) && !Dying(mb))
                     {
                         mb.started = true;
                         Messages.Send(mb, "Start");
@@ -120,6 +120,10 @@ namespace UnityEngine
                 DestroyNow(d.obj);
             }
         }
+
+        // Destroyed at the end of this frame (e.g. a duplicate destroying itself in Awake): no Start.
+        static bool Dying(Component c) => destroys.Any(d => d.at <= Now + 1e-9 &&
+            (ReferenceEquals(d.obj, c) || d.obj is GameObject g && g.transform.Walk().Contains(c.gameObject)));
 
         // Checked once a frame after Advance until it returns true.
         internal static void AddTick(Func<bool> tick) => ticks.Add(tick);
@@ -164,7 +168,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime => Engine.FrameTime;
-        public static float unscaledDeltaTime => Engine.FrameTime;
         public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
     }

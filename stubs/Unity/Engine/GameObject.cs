@@ -13,7 +13,6 @@ namespace UnityEngine
         bool activeSelfFlag = true;
         Transform tr;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
         public GameObject(string name, params Type[] components) : this(name, components.Contains(typeof(RectTransform)))
         {
@@ -37,7 +36,6 @@ namespace UnityEngine
         public Scene scene => new Scene(sceneData);
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => activeSelfFlag && (tr.parent == null || tr.parent.go.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -76,24 +74,9 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             tr.Walk().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
-
-        public T GetComponentInParent<T>()
-        {
-            for (var t = tr; t != null; t = t.parent)
-            {
-                var c = t.go.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
 
         // Calls the method (any access) on every MonoBehaviour of the object.
         public void SendMessage(string methodName)
@@ -133,7 +116,6 @@ namespace UnityEngine
         public Transform root => parentTr == null ? this : parentTr.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentTr == null ? 0 : parentTr.children.IndexOf(this);
 
         public void SetSiblingIndex(int index)
         {
@@ -141,8 +123,6 @@ namespace UnityEngine
             parentTr.children.Remove(this);
             parentTr.children.Insert(Math.Min(Math.Max(index, 0), parentTr.children.Count), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         // World position from the parent chain (scale and position; rotation is only stored).
         public Vector3 position
@@ -150,7 +130,7 @@ namespace UnityEngine
             get => parentTr == null ? localPosition : parentTr.position + Vector3.Scale(parentTr.lossyScale, localPosition);
             set => localPosition = parentTr == null ? value : Div(value - parentTr.position, parentTr.lossyScale);
         }
-        public Vector3 lossyScale => parentTr == null ? localScale : Vector3.Scale(parentTr.lossyScale, localScale);
+        Vector3 lossyScale => parentTr == null ? localScale : Vector3.Scale(parentTr.lossyScale, localScale);
         public Quaternion rotation { get => localRotation; set => localRotation = value; }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
@@ -198,12 +178,6 @@ namespace UnityEngine
             return t;
         }
 
-        public bool IsChildOf(Transform p)
-        {
-            for (var t = this; t != null; t = t.parentTr) if (t == p) return true;
-            return false;
-        }
-
         // This object and all below it, depth first.
         internal IEnumerable<GameObject> Walk()
         {
@@ -245,16 +219,6 @@ namespace UnityEngine
         {
             get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
             set { var d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
-        }
-        // The size is the parent's anchored span plus sizeDelta.
-        public Rect rect
-        {
-            get
-            {
-                var ps = (parentTr as RectTransform)?.rect.size ?? Vector2.zero;
-                var size = Vector2.Scale(ps, anchorMax - anchorMin) + sizeDelta;
-                return new Rect(-size.x * pivot.x, -size.y * pivot.y, size.x, size.y);
-            }
         }
     }
 }

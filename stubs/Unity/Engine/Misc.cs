@@ -34,9 +34,7 @@ namespace UnityEngine
     // A portrait phone.
     public static class Screen
     {
-        public static int width => 1080;
-        public static int height => 1920;
-        public static Rect safeArea => new Rect(0, 0, width, height);
+        public static Rect safeArea => new Rect(0, 0, 1080, 1920);
     }
 
     public static class Input
@@ -59,7 +57,7 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         // The active camera tagged MainCamera.
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
+        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.gameObject.tag == "MainCamera");
         public Vector3 ScreenToWorldPoint(Vector3 position) => position;
     }
 
@@ -77,7 +75,6 @@ namespace UnityEngine
         }
 
         public static bool HasKey(string key) => values.ContainsKey(key);
-        public static void DeleteKey(string key) => values.Remove(key);
         public static void SetString(string key, string value) => values[key] = value;
         public static string GetString(string key, string defaultValue = "") => values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         public static void SetInt(string key, int value) => values[key] = (long)value;
@@ -90,7 +87,6 @@ namespace UnityEngine
     {
         internal readonly TaskCompletionSource<bool> source = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         public bool isDone => source.Task.IsCompleted;
-        public float progress => isDone ? 1f : 0f;
         public TaskAwaiter GetAwaiter() => ((Task)source.Task).GetAwaiter();
     }
 }
@@ -104,7 +100,6 @@ namespace UnityEngine.SceneManagement
         internal readonly SceneData data;
         internal Scene(SceneData data) { this.data = data; }
         public string name => data?.name;
-        public bool IsValid() => data != null;
         public GameObject[] GetRootGameObjects() => data?.roots.Where(g => g != null).ToArray() ?? new GameObject[0];
     }
 

@@ -19,7 +19,6 @@ namespace Cysharp.Threading.Tasks
         public static UniTask CompletedTask => default;
         public static UniTask<T> FromResult<T>(T value) => new UniTask<T>(Task.FromResult(value));
         public static UniTask WhenAll(IEnumerable<UniTask> tasks) => new UniTask(Task.WhenAll(tasks.Select(t => t.AsTask())));
-        public static UniTask WhenAll(params UniTask[] tasks) => WhenAll((IEnumerable<UniTask>)tasks);
 
         // Simulated time: done in the frame where game time reaches the delay.
         public static UniTask Delay(TimeSpan delay)
@@ -78,8 +77,6 @@ namespace Cysharp.Threading.Tasks
         readonly TaskCompletionSource<bool> source = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         public UniTask Task => new UniTask(source.Task);
         public bool TrySetResult() => source.TrySetResult(true);
-        public bool TrySetException(Exception exception) => source.TrySetException(exception);
-        public bool TrySetCanceled() => source.TrySetCanceled();
     }
 
     public class UniTaskCompletionSource<T>
@@ -87,8 +84,6 @@ namespace Cysharp.Threading.Tasks
         readonly TaskCompletionSource<T> source = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         public UniTask<T> Task => new UniTask<T>(source.Task);
         public bool TrySetResult(T result) => source.TrySetResult(result);
-        public bool TrySetException(Exception exception) => source.TrySetException(exception);
-        public bool TrySetCanceled() => source.TrySetCanceled();
     }
 
     public static class UniTaskExtensions
@@ -105,11 +100,6 @@ namespace Cysharp.Threading.Tasks
             await task;
             continuation();
         }
-
-        public static async UniTask ContinueWith<T>(this UniTask<T> task, Action<T> continuation) => continuation(await task);
-
-        public static UniTask AsUniTask(this Task task) => new UniTask(task);
-        public static UniTask<T> AsUniTask<T>(this Task<T> task) => new UniTask<T>(task);
     }
 
     // Builders over the Task builders.
