@@ -53,6 +53,12 @@ public class TitleManager : ManagedUI
     protected override UniTask BeforeShowAsync()
     {
         RefreshButtons();
+        // Back on the title after a game, the title music replaces the game's.
+        if (DataManager.Instance.IsAuthenticated)
+        {
+            SoundManager.Instance.PlayMusic("主畫面(通用)", true);
+        }
+
         return UniTask.CompletedTask;
     }
 
