@@ -62,7 +62,9 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        public string text { get; set; } = "";
+        // Like Unity's, a null text reads back as empty.
+        string value = "";
+        public string text { get => value; set => this.value = value ?? ""; }
     }
 
     public class Slider : Selectable
