@@ -126,16 +126,7 @@ static class Program
             return;
         }
 
-        Shape shape = null;
-        var tray = shapes.shapesPanel[panel];
-        for (var i = 0; i < tray.childCount; i++)
-        {
-            var candidate = tray.GetChild(i).GetComponent<Shape>();
-            if (candidate != null)
-            {
-                shape = candidate;
-            }
-        }
+        var shape = PlayerScreen.TrayShape(shapes.shapesPanel[panel]);
         if (shape == null)
         {
             Console.WriteLine($"tray panel {panel} is empty");

@@ -253,16 +253,7 @@ static class PlayerScreen
         var heads = new List<string>();
         for (var p = 0; p < shapes.shapesPanel.Length; p++)
         {
-            Shape shape = null;
-            var tray = shapes.shapesPanel[p];
-            for (var i = 0; i < tray.childCount; i++)
-            {
-                var candidate = tray.GetChild(i).GetComponent<Shape>();
-                if (candidate != null)
-                {
-                    shape = candidate;
-                }
-            }
+            var shape = TrayShape(shapes.shapesPanel[p]);
             if (shape == null || shape.shapeSt.Rows == null)
             {
                 heads.Add($"{p}: -");
@@ -281,6 +272,21 @@ static class PlayerScreen
         {
             Console.WriteLine("     " + string.Concat(grids.Select(g => "   " + (i < g.Length ? g[i] : string.Empty).PadRight(width - 3))).TrimEnd());
         }
+    }
+
+    // The last Shape under a tray panel: the live one, as the dealt set replaces the old.
+    public static Shape TrayShape(Transform tray)
+    {
+        Shape shape = null;
+        for (var i = 0; i < tray.childCount; i++)
+        {
+            var candidate = tray.GetChild(i).GetComponent<Shape>();
+            if (candidate != null)
+            {
+                shape = candidate;
+            }
+        }
+        return shape;
     }
 
     static string SpriteName(SpriteRenderer renderer)

@@ -88,18 +88,9 @@ namespace UnityEngine.ResourceManagement.ResourceProviders
         public AsyncOperation ActivateAsync()
         {
             if (state.activation != null) return state.activation;
-            var op = state.activation = new AsyncOperation();
-            if (state.active) { op.source.TrySetResult(true); return op; }
+            if (state.active) return state.activation = new AsyncOperation(System.Threading.Tasks.Task.CompletedTask);
             var self = this;
-            var due = Engine.frame + 1;
-            Engine.AddTick(() =>
-            {
-                if (Engine.frame < due) return false;
-                try { self.Activate(); op.source.TrySetResult(true); }
-                catch (Exception e) { op.source.TrySetException(e); }
-                return true;
-            });
-            return op;
+            return state.activation = new AsyncOperation(UnityEngine.AddressableAssets.Addressables.NextFrame(() => { self.Activate(); return true; }).Task);
         }
     }
 }

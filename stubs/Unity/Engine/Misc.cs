@@ -85,9 +85,10 @@ namespace UnityEngine
     // Awaitable; done in the frame loop.
     public class AsyncOperation
     {
-        internal readonly TaskCompletionSource<bool> source = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        public bool isDone => source.Task.IsCompleted;
-        public TaskAwaiter GetAwaiter() => ((Task)source.Task).GetAwaiter();
+        readonly Task task;
+        internal AsyncOperation(Task task) { this.task = task; }
+        public bool isDone => task.IsCompleted;
+        public TaskAwaiter GetAwaiter() => task.GetAwaiter();
     }
 }
 
