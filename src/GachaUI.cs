@@ -376,11 +376,18 @@ public class GachaUI : ManagedUI
                 // Reloads the pools after a failure since the pool may have closed or changed, and
                 // refreshes the display only if the reload succeeded.
                 var reloadPoolsResult = await GenericSingleton<HttpClient>.Instance.GetOpenGachaPools();
-                if (reloadPoolsResult.success)
+                // A screen left meanwhile is refreshed when it is shown again.
+                if (reloadPoolsResult.success && this != null && gameObject.activeSelf)
                 {
                     RefreshPoolDisplay();
                 }
 
+                return;
+            }
+
+            // A screen left before the answer shows no result when it is opened again.
+            if (this == null || !gameObject.activeSelf)
+            {
                 return;
             }
 

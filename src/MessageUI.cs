@@ -23,14 +23,13 @@ public class MessageUI : ManagedUI
         txtMsg.text = message;
         msgWindow.SetActive(true);
         btnMsg.gameObject.SetActive(showButton);
-        // Without a button the window closes right after opening, so a caller must keep it hidden
-        // and shown by other means.
+        // Without a button the window stays open until the next message or a hide closes it.
         if (showButton)
         {
             await btnMsg.OnClickAsync();
             SoundManager.Instance.PlaySound(SoundEnumName.普通按鈕音效).Forget();
+            msgWindow.SetActive(false);
         }
-        msgWindow.SetActive(false);
     }
 
     protected override UniTask AfterHideAsync()

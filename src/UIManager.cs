@@ -221,12 +221,26 @@ public sealed class UIManager : GenericSingleton<UIManager>
         while (messageQueue.Count > 0)
         {
             var request = messageQueue.Dequeue();
-            var messageUI = await EnsureGlobalUIAsync<MessageUI>("Message");
-            await ShowAsync(messageUI);
-            await messageUI.PresentAsync(request.Message, request.ShowButton);
-            await HideAsync(messageUI);
-            // Each caller is released only after its own message has been hidden.
-            request.CompletionSource.TrySetResult();
+            try
+            {
+                var messageUI = await EnsureGlobalUIAsync<MessageUI>("Message");
+                await ShowAsync(messageUI);
+                await messageUI.PresentAsync(request.Message, request.ShowButton);
+                // A message without a button stays up; the next message or a hide closes it.
+                if (request.ShowButton)
+                {
+                    await HideAsync(messageUI);
+                }
+                // Each caller is released only after its own message has been hidden, or shown
+                // when it has no button.
+                request.CompletionSource.TrySetResult();
+            }
+            catch (Exception e)
+            {
+                // A message that fails to load or show releases its caller with the error, and the
+                // loop goes on to the next one.
+                request.CompletionSource.TrySetException(e);
+            }
         }
 
         isProcessingMessageQueue = false;

@@ -85,6 +85,7 @@ namespace VALVIREX
             matrix = new int[size.x, size.y];
             matrixHL = new int[size.x, size.y];
             matrixWithShadow = new int[size.x, size.y];
+            Cell[,] oldCells = boardCells;
             boardCells = new Cell[size.x, size.y];
             // World size of one cell. CalculateCellShadowCordinate divides by this value, so
             // cellWidth and cellPrefabScale must be non-zero before any drag preview.
@@ -98,7 +99,7 @@ namespace VALVIREX
                     matrixHL[r, c] = 0;
                     matrixWithShadow[r, c] = 0;
 
-                    Destroy(boardCells[r, c]);
+                    if (oldCells != null && oldCells[r, c] != null) Destroy(oldCells[r, c].gameObject);
                     boardCells[r, c] = CreateBoardCell(r, c, matrix[r, c]);
                 }
             }
@@ -914,11 +915,12 @@ namespace VALVIREX
         private Vector2Int CalculateCellShadowCordinate(Vector2 d, float scale = 1)
         {
             d += new Vector2(gridSize * 0.5f, gridSize * 0.5f);
-            // Adding half a cell before dividing snaps to the nearest cell instead of flooring.
+            // Adding half a cell before flooring snaps to the nearest cell.
             // For example, with gridSize 1 and scale 1, d = (2.4, 0.6) becomes (2.9, 1.1), which
-            // gives row 1, col 2. Dividing by scale undoes the panel's scale.
-            int row = (int)((d.y * (1f / scale)) / gridSize);
-            int col = (int)((d.x * (1f / scale)) / gridSize);
+            // gives row 1, col 2, and d = (0, -0.7) gives row -1, off the board. Dividing by scale
+            // undoes the panel's scale.
+            int row = Mathf.FloorToInt((d.y * (1f / scale)) / gridSize);
+            int col = Mathf.FloorToInt((d.x * (1f / scale)) / gridSize);
             return new Vector2Int(row, col);
         }
 

@@ -59,6 +59,8 @@ namespace VALVIREX
             // Falls back to this object; it must have a SpriteRenderer or the next line throws.
             if (body == null) body = gameObject;
             sortingOrder_base = body.GetComponent<SpriteRenderer>().sortingOrder;
+            // Raises a held piece above the board and the other pieces.
+            sortingOrder_holdOffset = 100;
             SetScale(new Vector3(scale_base, scale_base, 1));
 
         }
@@ -175,6 +177,7 @@ namespace VALVIREX
                     if (dragSFX != null)
                     {
                         GenericMonoSingleton<SoundManager>.Instance.ReleasePooledSFXAudioSource(dragSFX);
+                        dragSFX = null;
                     }
                     GetComponent<Shape>().DragRelease();
                 }).Forget(); // 這樣確保非同步操作正確處理

@@ -134,7 +134,7 @@ static class Program
         }
 
         // The anchor cell comes from the first block's position relative to the panel: add half a
-        // cell, divide by the panel scale, divide by the cell size and truncate. Aim at the middle
+        // cell, divide by the panel scale, divide by the cell size and floor. Aim at the middle
         // of the wanted cell.
         var grid = board.gridSize;
         var scale = board.boardPanel.localScale.x;

@@ -153,6 +153,43 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void UIManager_AMessageWithoutAButtonStaysUpAndAFailedOneReleasesItsCaller()
+        {
+            Stage.Boot();
+            Stage.Load("lvlTitle");
+            var ui = UIManager.Instance;
+            ui.Initialize(GameObject.Find("Canvas").transform);
+
+            // Without a button the message stays up; the next one takes its place and closes on a click.
+            Stage.Await(ui.ShowMessageAsync("讀取中", false));
+            var message = ui.Get<MessageUI>();
+            Assert.True(message.gameObject.activeSelf && message.msgWindow.activeSelf);
+            Assert.Equal(("讀取中", false), (message.txtMsg.text, message.btnMsg.gameObject.activeSelf));
+            var next = ui.ShowMessageAsync("完成").AsTask();
+            Stage.Seconds(0.1f);
+            Assert.Equal("完成", message.txtMsg.text);
+            message.btnMsg.OnPointerClick(null);
+            Stage.Until(() => next.IsCompleted);
+            Assert.False(message.gameObject.activeSelf);
+
+            // A message UI that fails to load releases its caller with the error; later ones still show.
+            var prefabs = (System.Collections.IDictionary)typeof(Engine).GetField("prefabs", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Object.Destroy(message.gameObject);
+            Engine.RunFrame();
+            prefabs.Remove("Message");
+            Engine.RegisterPrefab("Message", () => new GameObject("Message"));
+            var failed = ui.ShowMessageAsync("失敗").AsTask();
+            Stage.Until(() => failed.IsCompleted);
+            Assert.True(failed.IsFaulted);
+            prefabs.Remove("Message");
+            Scenes.RegisterAll();
+            var shown = ui.ShowMessageAsync("再試").AsTask();
+            Stage.Until(() => ui.Get<MessageUI>() != null && ui.Get<MessageUI>().msgWindow.activeSelf);
+            ui.Get<MessageUI>().btnMsg.OnPointerClick(null);
+            Stage.Until(() => shown.IsCompleted);
+        }
+
+        [Fact]
         public void LeaderBoardData_RanksByPositionEvenOnTies()
         {
             var data = new LeaderBoardData();
@@ -351,6 +388,31 @@ namespace Game.Tests
             Assert.Equal("Your Score : 77", GameHUD.Instance.finalScoreText.text);
             Stage.Fill(board, (r, c) => false);
             Assert.True((bool)Stage.Call(board, "GameOverCheck"));
+        }
+
+        [Fact]
+        public void Drag_ALetGoPieceHandsItsDragSoundBackOnlyOnce()
+        {
+            Stage.Game();
+            Stage.Until(() => !GameHUD.Instance.IsAnimatorPlaying);
+            var tray = GameObject.FindGameObjectsWithTag("Shape");
+
+            // The first piece is let go off the board and goes back to the tray.
+            Input.mousePosition = new Vector3(100f, 100f, 0f);
+            tray[0].SendMessage("OnMouseDrag");
+            Engine.RunFrame();
+            tray[0].SendMessage("OnMouseUp");
+            Stage.Seconds(1f);
+
+            // While the second is held, another let-go on the first stops neither the held one's
+            // sound nor its own placing sound.
+            tray[1].SendMessage("OnMouseDrag");
+            Engine.RunFrame();
+            tray[0].SendMessage("OnMouseUp");
+            Stage.Seconds(0.1f);
+            var playing = SoundManager.Instance.GetComponentsInChildren<AudioSource>().Where(s => s.isPlaying).Select(s => s.clip.name);
+            Assert.Contains("方塊移動時", playing);
+            Assert.Contains("放置方塊音效", playing);
         }
 
         [Fact]

@@ -77,6 +77,7 @@ namespace Cysharp.Threading.Tasks
         readonly TaskCompletionSource<bool> source = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         public UniTask Task => new UniTask(source.Task);
         public bool TrySetResult() => source.TrySetResult(true);
+        public bool TrySetException(Exception exception) => source.TrySetException(exception);
     }
 
     public class UniTaskCompletionSource<T>
