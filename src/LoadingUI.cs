@@ -74,7 +74,7 @@ public class LoadingUI : ManagedUI
         if (Slider.value > 0.99f)
         {
             Slider.value = 1;
-            txtProgress.text = $"100%";
+            txtProgress.text = "100%";
             isCompleted = true;
         }
     }
@@ -85,6 +85,6 @@ public class LoadingUI : ManagedUI
         isCompleted = false;
 
         Slider.value = 0f;
-        txtProgress.text = $"{0}%";
+        txtProgress.text = "0%";
     }
 }

@@ -126,7 +126,7 @@ namespace VALVIREX
             float scale = tempGo.transform.localScale.x;
             // Cells are laid out from the panel origin with a step of cellWidth * scale.
             // CalculateCellShadowCordinate inverts this mapping.
-            tempGo.transform.localPosition = new Vector2((float)y * cellWidth * scale, (float)x * cellWidth * scale);
+            tempGo.transform.localPosition = new Vector2(y * cellWidth * scale, x * cellWidth * scale);
             // SPRITE PROCESSING
             SetCellSprite_Default(tempSc, x, y, value).Forget(); // Fire-and-forget
             return tempSc;
@@ -446,7 +446,7 @@ namespace VALVIREX
             List<Vector2Int> filledCordinateList = new();
             // The piece's centre is made relative to the panel and then snapped to a cell, in the
             // same way as the drag preview in CastShapeShadows.
-            Vector2 centerPosi = baseObj.GetComponent<Shape>().GetShapeCenterFixedPosition() - (Vector2)boardPanel.transform.position;
+            Vector2 centerPosi = baseObj.GetComponent<Shape>().GetShapeCenterFixedPosition() - boardPanel.transform.position;
             Vector2Int cellCordinate = CalculateCellShadowCordinate(centerPosi, boardPanel.transform.localScale.x);
 
             // All rows in the shape
@@ -503,27 +503,21 @@ namespace VALVIREX
             {
                 foreach (var cord in columnMatches)
                 {
-                    int x = cord.x;
-                    int y = cord.y;
-                    matrixHL[x, y] = 1;
+                    matrixHL[cord.x, cord.y] = 1;
                 }
             }
             if (rowMatches.Count > 0)
             {
                 foreach (var cord in rowMatches)
                 {
-                    int x = cord.x;
-                    int y = cord.y;
-                    matrixHL[x, y] = 1;
+                    matrixHL[cord.x, cord.y] = 1;
                 }
             }
             if (squareMatches.Count > 0)
             {
                 foreach (var cord in squareMatches)
                 {
-                    int x = cord.x;
-                    int y = cord.y;
-                    matrixHL[x, y] = 1;
+                    matrixHL[cord.x, cord.y] = 1;
                 }
             }
             await SetCellSprite_Highlight_All();
@@ -634,7 +628,7 @@ namespace VALVIREX
             // Score is 9 × combo × 2^comboCount, and the marker adds 1 to the exponent only. For
             // example, 2 lines with no marker gives 9·2·4 = 72, and with the marker 9·2·8 = 144.
             // No matches gives 0.
-            int comboScore = Mathf.FloorToInt((float)(9 * combo * Mathf.Pow(2, comboCount)));
+            int comboScore = Mathf.FloorToInt(9 * combo * Mathf.Pow(2, comboCount));
 
             await ClearMatches_Auto(columnMatches, rowMatches, squareMatches, combo, comboScore);
 
@@ -864,7 +858,7 @@ namespace VALVIREX
             ResetMatrixWithShadowAndHighlight();
 
             List<Vector2Int> CordinateList = new List<Vector2Int>();
-            Vector2 centerPosi = baseObj.GetComponent<Shape>().GetShapeCenterFixedPosition() - (Vector2)boardPanel.transform.position;
+            Vector2 centerPosi = baseObj.GetComponent<Shape>().GetShapeCenterFixedPosition() - boardPanel.transform.position;
             Vector2Int shadowCordinate = CalculateCellShadowCordinate(centerPosi, boardPanel.transform.localScale.x);
 
             // All rows in the shape
@@ -1030,7 +1024,7 @@ namespace VALVIREX
 
         private async UniTask TextFxCreate_Score(Transform textFxTransform, int score, int combo)
         {
-            GameObject go = Instantiate(TextFxNormalPrefab.gameObject, textFxTransform);
+            GameObject go = Instantiate(TextFxNormalPrefab, textFxTransform);
             await go.GetComponent<ScoreFloatingText>().NormalFloating(score, combo);
             Destroy(go);
         }

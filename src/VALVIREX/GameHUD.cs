@@ -8,8 +8,6 @@ using UnityEngine.UI;
 using P = PrimeTween;
 using Cysharp.Threading.Tasks;
 
-using VALVIREX;
-
 namespace VALVIREX{
 
 public class GameHUD : GenericMonoSingleton<GameHUD>
@@ -99,7 +97,7 @@ public class GameHUD : GenericMonoSingleton<GameHUD>
 		btnRestart.interactable = false;
 		SoundManager.Instance.PlaySound("遊戲失敗音效").Forget();
 
-		gameOverGroup.gameObject.SetActive(true);
+		gameOverGroup.SetActive(true);
 		finalScoreText.text = "Your Score : "+score;
 		var newRecordText = gameOverGroup.transform.Find("Dummy/New Record Text").gameObject;
 		newRecordText.SetActive(isNewRecord);

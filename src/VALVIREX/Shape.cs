@@ -106,7 +106,7 @@ namespace VALVIREX
 				for (int col = 0; col < shapeSt.Rows[row].Columns.Length; col++) {
 					if (shapeSt.Rows[row].Columns[col] == 1) {
 						//instantiate a cube
-						var clonedObj = Instantiate(blockPrefab, blocksGroup) as GameObject;
+						var clonedObj = Instantiate(blockPrefab, blocksGroup);
 						clonedObj.transform.localScale = new Vector3(blockScale_underPanel, blockScale_underPanel);
 						clonedObj.transform.localPosition = new Vector2(col * blockWidth * blockScale_underPanel,
 																		row * blockWidth * blockScale_underPanel);

@@ -73,7 +73,7 @@ namespace VALVIREX
         //---------------------------------------------------
         //創建一個shape
 		public async UniTask CreateShape(ShapeInfo.ShapeSt shapeSt, Transform shapePanel) {
-			var clone = Instantiate(ShapeInfo.Instance.shapePrefab, shapePanel) as GameObject;
+			var clone = Instantiate(ShapeInfo.Instance.shapePrefab, shapePanel);
 			await clone.GetComponent<Shape>().Initialize(shapeSt);
 			// The counter rises only after the shape's creation animation has finished.
 			shapeCounter++; //計數器
