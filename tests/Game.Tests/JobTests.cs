@@ -175,7 +175,8 @@ namespace Game.Tests
 
             // The skins on show in a game are the prizes won.
             var board = game.EnterGame();
-            var move = board.Moves().First();
+            // A move that clears nothing, so the marker stays on the board.
+            var move = board.Moves().First(m => board.Simulate(board.Tray[m.panel], m.r, m.c).Combo == 0);
             board = game.Place(board, move.panel, move.r, move.c).board;
             var sprites = board.Line("cell sprites:");
             Assert.All(board.Tray.Where(t => t != null), t => Assert.StartsWith(current["block"], t.Sprite));
