@@ -29,14 +29,14 @@ public class InputNameUI : ManagedUI
             await btnNameComfirm.OnClickAsync();
             SoundManager.Instance.PlaySound(SoundEnumName.普通按鈕音效).Forget();
             var inputedName = inputName.text;
-            var buttonArray = inputedName.ToCharArray();
+            var nameChars = inputedName.ToCharArray();
             var encoder = Encoding.UTF8.GetEncoder();
             var length = 0;
             for (var i = 0; i < inputedName.Length; i++)
             {
                 // Width counts any char of two or more UTF-8 bytes as 2 and ASCII as 1, e.g. "ab"
                 // is 2 and two CJK chars are 4, so 6 CJK chars reach the limit of 12.
-                var count = encoder.GetByteCount(buttonArray, i, 1, true);
+                var count = encoder.GetByteCount(nameChars, i, 1, true);
                 length += count >= 2 ? 2 : 1;
             }
 

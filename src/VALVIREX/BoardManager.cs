@@ -1053,7 +1053,7 @@ namespace VALVIREX
             // Spawn a new "friend" if the existing one disappears
             if (dttoFriendPosition.x < 0 && dttoFriendPosition.y < 0)
             {
-                List<Vector2Int> emptyPositions = new List<Vector2Int>();
+                List<Vector2Int> filledPositions = new List<Vector2Int>();
                 for (var r = 0; r < size.x; r++)
                 {
                     for (var c = 0; c < size.y; c++)
@@ -1062,20 +1062,20 @@ namespace VALVIREX
                         // block.
                         if (matrix[r, c] > 0)
                         {
-                            emptyPositions.Add(new Vector2Int(r, c));
+                            filledPositions.Add(new Vector2Int(r, c));
                         }
                     }
                 }
 
                 // With no filled cell the position stays at (-1, -1), and the early return avoids
                 // indexing boardCells with it.
-                if (emptyPositions.Count == 0)
+                if (filledPositions.Count == 0)
                 {
                     return;
                 }
 
-                int randomIndex = UnityEngine.Random.Range(0, emptyPositions.Count);
-                dttoFriendPosition = emptyPositions[randomIndex];
+                int randomIndex = UnityEngine.Random.Range(0, filledPositions.Count);
+                dttoFriendPosition = filledPositions[randomIndex];
             }
 
             // This also runs when the marker already exists, and shows it again after clearing
