@@ -20,7 +20,7 @@ namespace Game.Tests
         static bool Message(string screen, string text) => screen.Contains("[MessageUI]") && screen.Contains("txtMsg: " + text);
 
         [Fact]
-        public void Job01_LoadingReachesFullThenTheTitleIsNotSignedIn()
+        public void LoadingReachesFullThenTheTitleIsNotSignedIn()
         {
             using var game = new GamePlayer(server);
             var progress = new List<int>();
@@ -46,7 +46,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job02_GuestSignInRefusesAnEmptyNameThenTakesAName()
+        public void GuestSignInRefusesAnEmptyNameThenTakesAName()
         {
             using var game = new GamePlayer(server);
             game.Title();
@@ -70,7 +70,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job03_MemberIdSignInShowsTheRefusalThenSignsIn()
+        public void MemberIdSignInShowsTheRefusalThenSignsIn()
         {
             using var game = new GamePlayer(server);
             game.Title();
@@ -90,7 +90,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job04_NextStartSignsInWithSavedCredentials()
+        public void NextStartSignsInWithSavedCredentials()
         {
             string prefsPath;
             using (var first = new GamePlayer(server))
@@ -112,7 +112,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job05_RankingShowsOwnRankAndTheServersTopRows()
+        public void RankingShowsOwnRankAndTheServersTopRows()
         {
             using var game = new GamePlayer(server);
             game.SignIn("10003", "CHARLIE3");
@@ -139,7 +139,7 @@ namespace Game.Tests
         };
 
         [Fact]
-        public void Job06_PrizeDrawSpendsShowsTheRewardAndRefusesWhenShort()
+        public void PrizeDrawSpendsShowsTheRewardAndRefusesWhenShort()
         {
             using var game = new GamePlayer(server);
             game.SignInGuest("抽獎人");
@@ -185,7 +185,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job07_TopUpChecksTheAmountCreatesAnOrderAndRefreshes()
+        public void TopUpChecksTheAmountCreatesAnOrderAndRefreshes()
         {
             using var game = new GamePlayer(server);
             game.SignIn("10005", "ECHO0005");
@@ -222,7 +222,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job08_EnteringAGameShowsAnEmptyBoardAndThreeShapes()
+        public void EnteringAGameShowsAnEmptyBoardAndThreeShapes()
         {
             using var game = new GamePlayer(server);
             game.SignIn("10006", "FOXTROT6");
@@ -238,7 +238,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job09_AShapeFillsFreeCellsAndIsRefusedOnATakenOne()
+        public void AShapeFillsFreeCellsAndIsRefusedOnATakenOne()
         {
             using var game = new GamePlayer(server, seed: 9);
             game.SignIn("10006", "FOXTROT6");
@@ -262,7 +262,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job10_LinesAndSquaresClearWithTheComboScoreAndMarkerBonus()
+        public void LinesAndSquaresClearWithTheComboScoreAndMarkerBonus()
         {
             using var game = new GamePlayer(server, seed: 10);
             game.SignIn("10006", "FOXTROT6");
@@ -308,7 +308,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job11_GameOverWhenNoShapeFitsThenRestartIsFresh()
+        public void GameOverWhenNoShapeFitsThenRestartIsFresh()
         {
             using var game = new GamePlayer(server, seed: 11);
             game.SignIn("10006", "FOXTROT6");
@@ -341,7 +341,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job12_LeavingAGameReturnsToTheSignedInTitle()
+        public void LeavingAGameReturnsToTheSignedInTitle()
         {
             using var game = new GamePlayer(server);
             game.SignIn("10006", "FOXTROT6");
@@ -355,7 +355,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job13_MessagesAskedTogetherShowOneAtATimeInOrder()
+        public void MessagesAskedTogetherShowOneAtATimeInOrder()
         {
             using var game = new GamePlayer(server);
             game.SignIn("10004", "DELTA004");
@@ -378,7 +378,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Job15_UtilityButtonsDealShadowRestartAndLeave()
+        public void UtilityButtonsDealShadowRestartAndLeave()
         {
             using var game = new GamePlayer(server, seed: 15);
             game.SignIn("10006", "FOXTROT6");

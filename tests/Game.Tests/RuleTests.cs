@@ -472,10 +472,10 @@ namespace Game.Tests
             Assert.Equal(0, pages.Page);
         }
 
-        // Job 14: a new decoration snapshot reskins the board and the tray; selection items tell
+        // A new decoration snapshot reskins the board and the tray; selection items tell
         // owned and current.
         [Fact]
-        public void Job14_ADecorationSnapshotReskinsBoardAndShapes()
+        public void Decorations_ANewSnapshotReskinsBoardAndShapes()
         {
             var board = Stage.Game();
             var decoration = DataManager.Instance.PlayerDecorationData;
